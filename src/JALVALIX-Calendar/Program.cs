@@ -30,7 +30,7 @@ namespace MivoTro
                 if (Arguments.Trim() == "")
                     Environment.Exit(0);
                 
-                Arguments += "/JALVALIX-Calendar-RawData.txt";
+                Arguments = Arguments.TrimEnd() + "/JALVALIX-Calendar-RawData.txt";
 
                 FileStream oFile = null;
 

@@ -1,0 +1,91 @@
+// Stand-in for the ForexFactory calendar page (http://www.forexfactory.com/calendar.php),
+// which can't be reached here. It renders the week's page from an events file and answers
+// on 127.0.0.1, whatever host the request names, so that a program sent through
+// http_proxy=http://127.0.0.1:PORT gets it.
+// Usage: CalendarPage PORT EVENTS_FILE
+// Events file: one event a line, day|date|time|currency|impact|title|actual|better/worse/empty
+// for the actual|forecast|previous|better/worse/empty for a revised previous|revised from
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
+namespace ForexFactory
+{
+    public static class CalendarPage
+    {
+        public static void Main(string[] args)
+        {
+            TcpListener oListener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
+            oListener.Start();
+
+            while (true)
+            {
+                using (TcpClient oClient = oListener.AcceptTcpClient())
+                using (NetworkStream oStream = oClient.GetStream())
+                {
+                    StreamReader oReader = new StreamReader(oStream, Encoding.ASCII);
+                    string[] sRequest = (oReader.ReadLine() ?? "").Split(' ');
+                    while (!string.IsNullOrEmpty(oReader.ReadLine())) { }
+
+                    string sStatus = "404 Not Found";
+                    string sBody = "";
+                    if (sRequest.Length > 1 && sRequest[0] == "GET" && sRequest[1].EndsWith("calendar.php"))
+                    {
+                        sStatus = "200 OK";
+                        sBody = Render(File.ReadAllLines(args[1]));
+                    }
+
+                    byte[] bBody = Encoding.UTF8.GetBytes(sBody);
+                    byte[] bHead = Encoding.ASCII.GetBytes("HTTP/1.1 " + sStatus + "\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: "
+                        + bBody.Length + "\r\nConnection: close\r\n\r\n");
+                    oStream.Write(bHead, 0, bHead.Length);
+                    oStream.Write(bBody, 0, bBody.Length);
+                }
+            }
+        }
+
+        static string Render(string[] sLines)
+        {
+            StringBuilder oPage = new StringBuilder("<html><body><table><tbody>");
+            string sLastDay = "";
+            int iRow = 0;
+
+            foreach (string sLine in sLines)
+            {
+                if (sLine.Trim() == "")
+                    continue;
+
+                string[] f = sLine.Split('|');
+                iRow++;
+                string t = f[0] != sLastDay ? " toprow" : "";
+                sLastDay = f[0];
+
+                string sImp = f[4].ToLower();
+                string sImpact = sImp == "high" || sImp == "medium" || sImp == "low"
+                    ? "cal_imp_" + sImp + "\" title=\"" + char.ToUpper(sImp[0]) + sImp.Substring(1) + " Impact Expected"
+                    : "cal_imp_none\" title=\"Non-Economic";
+
+                string sActual = f[6] == "" ? "<span class=\"actual_" + iRow + "\"></span>"
+                    : "<span class=\"" + (f[7] == "" ? "smallfont" : f[7]) + "\">" + f[6] + "</span>";
+
+                string sPrevious = f[10] == "" ? "<span class=\"smallfont\"><b>" + f[9] + "</b></span>"
+                    : "<span class=\"revised " + f[10] + "\"><div class=\"smallfont\" title=\"Revised from " + f[11] + "\">" + f[9] + "</div></span>";
+
+                oPage.Append("<tr class=\"calendar_row\" id=\"detail_row_seek_" + iRow + "\">");
+                oPage.Append(t != "" ? "<td class=\"date toprow\"><div class=\"smallfont\">" + f[0] + "</div>" + f[1] + "</td>" : "<td class=\"date\"></td>");
+                oPage.Append("<td class=\"time" + t + "\"><span class=\"smallfont\">" + f[2] + "</span></td>");
+                oPage.Append("<td class=\"currency" + t + "\"><span class=\"smallfont\">" + f[3] + "</span></td>");
+                oPage.Append("<td class=\"impact" + t + "\"><span class=\"" + sImpact + "\"></span></td>");
+                oPage.Append("<td class=\"event" + t + "\"><div class=\"smallfont\">" + f[5].Replace("&", "&amp;") + "</div></td>");
+                oPage.Append("<td class=\"detail" + t + "\"><span class=\"smallfont\"></span></td>");
+                oPage.Append("<td class=\"actual" + t + "\">" + sActual + "</td>");
+                oPage.Append("<td class=\"forecast" + t + "\"><span class=\"smallfont\">" + f[8] + "</span></td>");
+                oPage.Append("<td class=\"previous" + t + "\">" + sPrevious + "</td></tr>");
+            }
+
+            return oPage.Append("</tbody></table></body></html>").ToString();
+        }
+    }
+}

@@ -5,7 +5,6 @@
 // Usage: CalendarPage PORT EVENTS_FILE
 // Events file: one event a line, day|date|time|currency|impact|title|actual|better/worse/empty
 // for the actual|forecast|previous|better/worse/empty for a revised previous|revised from
-using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;

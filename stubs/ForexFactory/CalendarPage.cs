@@ -53,9 +53,6 @@ namespace ForexFactory
 
             foreach (string sLine in sLines)
             {
-                if (sLine.Trim() == "")
-                    continue;
-
                 string[] f = sLine.Split('|');
                 iRow++;
                 string t = f[0] != sLastDay ? " toprow" : "";

@@ -81,7 +81,9 @@ namespace MivoTro
                 {
                     request = WebRequest.Create(CALENDAR_LINK);
                     response = request.GetResponse();
-                    dataStream = response.GetResponseStream();
+                    dataStream = new MemoryStream();
+                    response.GetResponseStream().CopyTo(dataStream);
+                    dataStream.Position = 0;
                 }
                 catch (Exception Ex)
                 {

@@ -1,7 +1,8 @@
 // Stand-in for the ForexFactory calendar page (http://www.forexfactory.com/calendar.php),
 // which can't be reached here. It renders the week's page from an events file and answers
 // on 127.0.0.1, whatever host the request names, so that a program sent through
-// http_proxy=http://127.0.0.1:PORT gets it.
+// http_proxy=http://127.0.0.1:PORT gets it. Like a server that streams the page, it sends it
+// a table row at a time, pausing between rows.
 // Usage: CalendarPage PORT EVENTS_FILE
 // Events file: one event a line, day|date|time|currency|impact|title|actual|better/worse/empty
 // for the actual|forecast|previous|better/worse/empty for a revised previous|revised from
@@ -9,6 +10,8 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
 
 namespace ForexFactory
 {
@@ -40,7 +43,19 @@ namespace ForexFactory
                     byte[] bHead = Encoding.ASCII.GetBytes("HTTP/1.1 " + sStatus + "\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: "
                         + bBody.Length + "\r\nConnection: close\r\n\r\n");
                     oStream.Write(bHead, 0, bHead.Length);
-                    oStream.Write(bBody, 0, bBody.Length);
+                    try
+                    {
+                        foreach (string sPart in Regex.Split(sBody, "(?<=</tr>)"))
+                        {
+                            byte[] bPart = Encoding.UTF8.GetBytes(sPart);
+                            oStream.Write(bPart, 0, bPart.Length);
+                            Thread.Sleep(100);
+                        }
+                    }
+                    catch (IOException)
+                    {
+                        // the client hung up before the whole page; serve the next one
+                    }
                 }
             }
         }

@@ -25,7 +25,7 @@ namespace MivoTro
                 string Arguments = "";
 
                 for (int i = 0; i < args.Length; i++)
-                    Arguments += args[i].ToString() + " ";
+                    Arguments += args[i] + " ";
 
                 if (Arguments.Trim() == "")
                     Environment.Exit(0);
@@ -128,13 +128,13 @@ namespace MivoTro
                         while (oReader.Peek() >= 0 && !sTag.Contains("<span"))
                             sTag = GetNextTag(oReader);
 
-                        if (oReader.Peek() == (int)'<')
+                        if (oReader.Peek() == '<')
                             sTag = GetNextTag(oReader);
 
                         sContent = GetNextCon(oReader);
 
                         if (sContent != "")
-                            oWriter.Write(iDay.ToString() + "|" + sDate.ToString() + "|" + sContent + "|");
+                            oWriter.Write(iDay.ToString() + "|" + sDate + "|" + sContent + "|");
 
                         sTag = GetNextTag(oReader);
 
@@ -262,7 +262,7 @@ namespace MivoTro
         {
             string sTag = "";
 
-            while(Stream.Peek() != (int)'<' && Stream.Peek() >= 0)
+            while(Stream.Peek() != '<' && Stream.Peek() >= 0)
                 Stream.Read();
 
             while (!sTag.Contains(">"))
@@ -279,7 +279,7 @@ namespace MivoTro
         {
             string sContent = "";
 
-            while (Stream.Peek() != (int)'<' && Stream.Peek() >= 0)
+            while (Stream.Peek() != '<' && Stream.Peek() >= 0)
             {
                 int iChar = Stream.Read();
 

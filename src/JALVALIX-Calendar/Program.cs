@@ -219,7 +219,6 @@ namespace MivoTro
 
                         string sChange = "NA";
                         string sExtra = "NA";
-                        string sJunk = "";
 
                         if (sTag.Contains("worse"))
                             sChange = "Red";
@@ -235,11 +234,7 @@ namespace MivoTro
                             while (oReader.Peek() >= 0 && !sTag.Contains("<div"))
                                 sTag = GetNextTag(oReader);
 
-                            sJunk = sTag.Replace("<div class=\"smallfont\" title=", "");
-                            sExtra = sJunk.Replace(">", "");
-
-                            sJunk = sExtra.TrimStart('"');
-                            sExtra = sJunk.TrimEnd('"');
+                            sExtra = sTag.Replace("<div class=\"smallfont\" title=", "").Replace(">", "").TrimStart('"').TrimEnd('"');
                         }
 
                         sContent = GetNextCon(oReader);
@@ -314,34 +309,33 @@ namespace MivoTro
 
         static string GetFullDate(string sDate, string sDay)
         {
-            string sTemp = sDate.ToLower();
-            sDate = sTemp.Trim();
+            sDate = sDate.ToLower().Trim();
 
             string sMonth = "";
 
-            if (sTemp.Contains("jan"))
+            if (sDate.Contains("jan"))
                 sMonth = sDate.Replace("jan", " January");
-            else if (sTemp.Contains("feb"))
+            else if (sDate.Contains("feb"))
                 sMonth = sDate.Replace("feb", " February");
-            else if (sTemp.Contains("mar"))
+            else if (sDate.Contains("mar"))
                 sMonth = sDate.Replace("mar", " March");
-            else if (sTemp.Contains("apr"))
+            else if (sDate.Contains("apr"))
                 sMonth = sDate.Replace("apr", " April");
-            else if (sTemp.Contains("may"))
+            else if (sDate.Contains("may"))
                 sMonth = sDate.Replace("may", " May");
-            else if (sTemp.Contains("jun"))
+            else if (sDate.Contains("jun"))
                 sMonth = sDate.Replace("jun", " June");
-            else if (sTemp.Contains("jul"))
+            else if (sDate.Contains("jul"))
                 sMonth = sDate.Replace("jul", " July");
-            else if (sTemp.Contains("aug"))
+            else if (sDate.Contains("aug"))
                 sMonth = sDate.Replace("aug", " August");
-            else if (sTemp.Contains("sep"))
+            else if (sDate.Contains("sep"))
                 sMonth = sDate.Replace("sep", " September");
-            else if (sTemp.Contains("oct"))
+            else if (sDate.Contains("oct"))
                 sMonth = sDate.Replace("oct", " October");
-            else if (sTemp.Contains("nov"))
+            else if (sDate.Contains("nov"))
                 sMonth = sDate.Replace("nov", " November");
-            else if (sTemp.Contains("dec"))
+            else if (sDate.Contains("dec"))
                 sMonth = sDate.Replace("dec", " December");
             
             return sDay + sMonth;

@@ -68,32 +68,32 @@ namespace ForexFactory
 
             foreach (string sLine in sLines)
             {
-                string[] f = sLine.Split('|');
+                string[] sFields = sLine.Split('|');
                 iRow++;
-                string t = f[0] != sLastDay ? " toprow" : "";
-                sLastDay = f[0];
+                string sTopRow = sFields[0] != sLastDay ? " toprow" : "";
+                sLastDay = sFields[0];
 
-                string sImp = f[4].ToLower();
+                string sImp = sFields[4].ToLower();
                 string sImpact = sImp == "high" || sImp == "medium" || sImp == "low"
                     ? "cal_imp_" + sImp + "\" title=\"" + char.ToUpper(sImp[0]) + sImp.Substring(1) + " Impact Expected"
                     : "cal_imp_none\" title=\"Non-Economic";
 
-                string sActual = f[6] == "" ? "<span class=\"actual_" + iRow + "\"></span>"
-                    : "<span class=\"" + (f[7] == "" ? "smallfont" : f[7]) + "\">" + f[6] + "</span>";
+                string sActual = sFields[6] == "" ? "<span class=\"actual_" + iRow + "\"></span>"
+                    : "<span class=\"" + (sFields[7] == "" ? "smallfont" : sFields[7]) + "\">" + sFields[6] + "</span>";
 
-                string sPrevious = f[10] == "" ? "<span class=\"smallfont\"><b>" + f[9] + "</b></span>"
-                    : "<span class=\"revised " + f[10] + "\"><div class=\"smallfont\" title=\"Revised from " + f[11] + "\">" + f[9] + "</div></span>";
+                string sPrevious = sFields[10] == "" ? "<span class=\"smallfont\"><b>" + sFields[9] + "</b></span>"
+                    : "<span class=\"revised " + sFields[10] + "\"><div class=\"smallfont\" title=\"Revised from " + sFields[11] + "\">" + sFields[9] + "</div></span>";
 
                 oPage.Append("<tr class=\"calendar_row\" id=\"detail_row_seek_" + iRow + "\">");
-                oPage.Append(t != "" ? "<td class=\"date toprow\"><div class=\"smallfont\">" + f[0] + "</div>" + f[1] + "</td>" : "<td class=\"date\"></td>");
-                oPage.Append("<td class=\"time" + t + "\"><span class=\"smallfont\">" + f[2] + "</span></td>");
-                oPage.Append("<td class=\"currency" + t + "\"><span class=\"smallfont\">" + f[3] + "</span></td>");
-                oPage.Append("<td class=\"impact" + t + "\"><span class=\"" + sImpact + "\"></span></td>");
-                oPage.Append("<td class=\"event" + t + "\"><div class=\"smallfont\">" + f[5].Replace("&", "&amp;") + "</div></td>");
-                oPage.Append("<td class=\"detail" + t + "\"><span class=\"smallfont\"></span></td>");
-                oPage.Append("<td class=\"actual" + t + "\">" + sActual + "</td>");
-                oPage.Append("<td class=\"forecast" + t + "\"><span class=\"smallfont\">" + f[8] + "</span></td>");
-                oPage.Append("<td class=\"previous" + t + "\">" + sPrevious + "</td></tr>");
+                oPage.Append(sTopRow != "" ? "<td class=\"date toprow\"><div class=\"smallfont\">" + sFields[0] + "</div>" + sFields[1] + "</td>" : "<td class=\"date\"></td>");
+                oPage.Append("<td class=\"time" + sTopRow + "\"><span class=\"smallfont\">" + sFields[2] + "</span></td>");
+                oPage.Append("<td class=\"currency" + sTopRow + "\"><span class=\"smallfont\">" + sFields[3] + "</span></td>");
+                oPage.Append("<td class=\"impact" + sTopRow + "\"><span class=\"" + sImpact + "\"></span></td>");
+                oPage.Append("<td class=\"event" + sTopRow + "\"><div class=\"smallfont\">" + sFields[5].Replace("&", "&amp;") + "</div></td>");
+                oPage.Append("<td class=\"detail" + sTopRow + "\"><span class=\"smallfont\"></span></td>");
+                oPage.Append("<td class=\"actual" + sTopRow + "\">" + sActual + "</td>");
+                oPage.Append("<td class=\"forecast" + sTopRow + "\"><span class=\"smallfont\">" + sFields[8] + "</span></td>");
+                oPage.Append("<td class=\"previous" + sTopRow + "\">" + sPrevious + "</td></tr>");
             }
 
             return oPage.Append("</tbody></table></body></html>").ToString();
